@@ -1,0 +1,125 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Host;
+using JMapLibrary.cc.jmap.utils;
+using TRA;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace tests
+{
+    /// <summary>
+    /// Each test starts the app afresh the way the host does, against the stand-in service on
+    /// 127.0.0.1, and types the host's input.
+    /// </summary>
+    public class Jobs
+    {
+        static string service = serve();
+        static DateTime today = DateTime.Now;
+
+        static string serve()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Service.Timetable.start(port);
+            return "http://127.0.0.1:" + port + "/tra/";
+        }
+
+        /// <summary>
+        /// Fresh static state of the platform and the app, then the host's start.
+        /// </summary>
+        static void start(string storage = null, string url = null, bool full = false)
+        {
+            storage ??= Directory.CreateTempSubdirectory().FullName;
+            fresh(typeof(License).Assembly);
+            IsolatedStorageSettings.folder = storage;
+            License.full = full;
+            fresh(typeof(App).Assembly);
+            Phone.start(url ?? service, storage);
+        }
+
+        /// <summary>
+        /// Every static field back to its default, then the type initializer runs again (called
+        /// directly: reflection does not rerun one that has run).
+        /// </summary>
+        static unsafe void fresh(Assembly assembly)
+        {
+            foreach (Type t in assembly.GetTypes().Where(t => !t.Name.StartsWith("<") && !t.ContainsGenericParameters))
+            {
+                RuntimeHelpers.RunClassConstructor(t.TypeHandle);
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly))
+                {
+                    f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+                }
+                if (t.TypeInitializer != null)
+                {
+                    ((delegate*<void>)t.TypeInitializer.MethodHandle.GetFunctionPointer())();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Types the input into the host; returns what it printed.
+        /// </summary>
+        static string run(params string[] input)
+        {
+            StringWriter output = new StringWriter();
+            Phone.run(new StringReader(string.Join("\n", input)), output);
+            return output.ToString();
+        }
+
+        /// <summary>
+        /// The last screen the host printed, and what came after it.
+        /// </summary>
+        static string last(string output)
+        {
+            return output.Substring(output.LastIndexOf("== /"));
+        }
+
+        static string line(string screen, string name)
+        {
+            return screen.Split('\n').First(l => l.StartsWith(name + ": "));
+        }
+
+        [Fact]
+        public void Launch_fills_the_query_form_in_trial()
+        {
+            start();
+            string s = last(run());
+            Assert.Equal(19, line(s, "fromAreaPicker").Split(", ").Length);
+            Assert.StartsWith("fromAreaPicker: [0] 台北地區 of", line(s, "fromAreaPicker"));
+            Assert.StartsWith("fromCityPicker: [19] 臺北 of", line(s, "fromCityPicker"));
+            Assert.StartsWith("toAreaPicker: [10] 高雄地區 of", line(s, "toAreaPicker"));
+            Assert.StartsWith("toCityPicker: [7] 高雄 of", line(s, "toCityPicker"));
+            string dates = line(s, "sdatePicker");
+            Assert.StartsWith("sdatePicker: [0] " + today.ToString("yyyy/MM/dd") + "(", dates);
+            Assert.Equal(5, dates.Split(", ").Length);
+            Assert.EndsWith("; header 日期 (試用版只能查詢最近五天)", dates);
+            Assert.Equal((today.Year - 1911) + today.ToString("/MM/dd"), App.sdateList.Keys.First());
+            Assert.StartsWith("timetableFromPicker: [" + today.Hour + "] " + today.ToString("HH") + ":00", line(s, "timetableFromPicker"));
+            Assert.StartsWith("timetableToPicker: [" + Math.Min(today.Hour + 3, 24) + "]", line(s, "timetableToPicker"));
+            Assert.Contains("versionTextBlock: 版本編號 1.0.2(t)\n", s);
+            Assert.Contains("showMarket: 購買完整版\n", s);
+            Assert.Contains("bannerGrid: ADRotator\n", s);
+            Assert.DoesNotContain("popup:", s);
+        }
+
+        [Fact]
+        public void Choosing_an_area_swaps_in_its_stations_at_the_preferred_one()
+        {
+            start();
+            string s = last(run("select fromAreaPicker 13", "select toAreaPicker 12"));
+            Assert.StartsWith("fromCityPicker: [18] 花蓮 of 富里,", line(s, "fromCityPicker"));
+            Assert.StartsWith("toCityPicker: [7] 台東 of 古莊,", line(s, "toCityPicker"));
+        }
+    }
+}
