@@ -121,5 +121,84 @@ namespace tests
             Assert.StartsWith("fromCityPicker: [18] 花蓮 of 富里,", line(s, "fromCityPicker"));
             Assert.StartsWith("toCityPicker: [7] 台東 of 古莊,", line(s, "toCityPicker"));
         }
+
+        [Fact]
+        public void Search_lists_the_trains_on_the_results_item()
+        {
+            start();
+            string s = last(run("select timetableFromPicker 7", "select timetableToPicker 10", "tap SearchButton"));
+            Assert.Contains("pivot: item 1\n", s);
+            Assert.Contains("tableTH1: 臺北 高雄\n", s);
+            Assert.Contains("tableTH2: " + today.ToString("yyyy/MM/dd") + "(", s);
+            Assert.Contains(" 07:00至10:00\n", s);
+            Assert.Contains("trainListBox: \n  #D01B658A 105 #D0EFD40B 自強 08:00 12:25\n  #D02691C7 511 #D0D0641C 莒光 09:10 14:45\n", s);
+            Assert.Contains("noResultText: (collapsed)", s);
+            Assert.DoesNotContain("popup:", s);
+        }
+
+        [Fact]
+        public void Search_with_no_train_shows_noResultText()
+        {
+            start();
+            string s = last(run("select timetableToPicker 1", "tap SearchButton"));
+            Assert.Contains("noResultText: 查無車次\n", s);
+            Assert.Contains("trainListStackPanel: (collapsed)", s);
+            Assert.Contains("tableTH1: 臺北 高雄\n", s);
+        }
+
+        [Fact]
+        public void Search_with_the_service_down_shows_the_toast_and_keeps_the_last_results()
+        {
+            start();
+            run("select timetableFromPicker 7", "select timetableToPicker 10", "tap SearchButton");
+            App.baseurl = "http://127.0.0.1:1/tra/";
+            string s = last(run("select pivot 0", "select timetableToPicker 8", "tap SearchButton"));
+            Assert.Contains("popup: 目前無法取得車次資訊\n", s);
+            Assert.DoesNotContain("popup: 讀取中", s);
+            Assert.Contains("trainListBox: \n  #D01B658A 105 #D0EFD40B 自強 08:00 12:25\n  #D02691C7 511", s);
+        }
+
+        [Fact]
+        public void Picking_a_train_opens_oneTrainPage_and_clears_the_selection()
+        {
+            start();
+            string s = last(run("select timetableFromPicker 7", "select timetableToPicker 10", "tap SearchButton", "select trainListBox 0"));
+            Assert.StartsWith("== /oneTrainPage.xaml?trid=105", s);
+            Assert.Contains("tableTH2: 車次105 08:00出發 12:25抵達\n", s);
+            Assert.Contains("infoGrids: 自強 西部幹線 山 備註：每日行駛 臺北 高雄\n", s);
+            // The same row again opens it again; a train with no note hides the note.
+            Assert.StartsWith("== /oneTrainPage.xaml?trid=105", last(run("back", "select trainListBox 0")));
+            s = last(run("back", "select trainListBox 1"));
+            Assert.Contains("infoGrids: 莒光 西部幹線 海 臺北 高雄\n", s);
+        }
+
+        [Fact]
+        public void Detail_button_lists_the_stops_then_takes_them_from_the_cache()
+        {
+            start();
+            string s = last(run("select timetableFromPicker 7", "select timetableToPicker 10", "tap SearchButton", "select trainListBox 0", "tap DetailButton"));
+            Assert.StartsWith("== /oneTrainDetailPage.xaml?trid=105", s);
+            Assert.Contains("tableTH2: 車次105 時刻表詳細\n", s);
+            Assert.Contains("timeTableListBox: \n  #D01B658A 松山 -\n  #D02691C7 臺北 08:00\n", s);
+            Assert.Contains("  #D01B658A 高雄 12:25\n", s);
+            Assert.DoesNotContain("popup:", s);
+            App.baseurl = "http://127.0.0.1:1/tra/";
+            s = last(run("back", "tap DetailButton"));
+            Assert.StartsWith("== /oneTrainDetailPage.xaml?trid=105", s);
+            Assert.DoesNotContain("popup:", s);
+        }
+
+        [Fact]
+        public void Booking_opens_the_site_and_dials_the_number()
+        {
+            start();
+            string s = run("select pivot 2", "tap netBookingGrid", "tap phoneBookingGrid", "cancel");
+            Assert.Contains("message:  預約訂票可以預約兩週內的車票（不包含今天），並請於預約的兩日內完成取票。", s);
+            Assert.Contains("launcher: WebBrowserTask http://railway.hinet.net/\n", last(s));
+            Assert.Contains("launcher: PhoneCallTask 024121111p333 台鐵語音訂票\n", last(run("tap phoneBookingGrid", "ok")));
+            start();
+            s = last(run("select timetableFromPicker 7", "select timetableToPicker 10", "tap SearchButton", "select trainListBox 0", "tap TRA2Button", "ok"));
+            Assert.Contains("launcher: PhoneCallTask 024121111p333 台鐵語音訂票\n", s);
+        }
     }
 }
