@@ -200,5 +200,27 @@ namespace tests
             s = last(run("select timetableFromPicker 7", "select timetableToPicker 10", "tap SearchButton", "select trainListBox 0", "tap TRA2Button", "ok"));
             Assert.Contains("launcher: PhoneCallTask 024121111p333 台鐵語音訂票\n", s);
         }
+
+        [Fact]
+        public void Station_header_opens_the_map_on_each_page()
+        {
+            string taipei = "titleText: 臺北車站\nmap: centre 25.0479239, 121.517081\npushpinLayer: Pushpin\npushpin: at 25.0479239, 121.517081\n";
+            start();
+            Assert.Contains(taipei, last(run("select timetableFromPicker 7", "select timetableToPicker 10", "tap SearchButton", "tap tableTH1From")));
+            Assert.StartsWith("== /MainPage.xaml", last(run("back")));
+            string s = last(run("select trainListBox 0", "tap tableTH1To"));
+            Assert.Contains("titleText: 高雄車站\nmap: centre 22.6396198, 120.3021106\npushpinLayer: Pushpin\n", s);
+            Assert.StartsWith("== /oneTrainPage.xaml", last(run("back")));
+            Assert.Contains(taipei, last(run("tap DetailButton", "tap tableTH1From")));
+            Assert.StartsWith("== /oneTrainDetailPage.xaml", last(run("back")));
+        }
+
+        [Fact]
+        public void Station_not_in_the_file_shows_no_pin()
+        {
+            start();
+            string s = last(run("select fromAreaPicker 12", "select fromCityPicker 12", "tap SearchButton", "tap tableTH1From"));
+            Assert.Contains("titleText: 月美車站\nmap: centre \npushpinLayer: (collapsed)\n", s);
+        }
     }
 }
