@@ -222,5 +222,36 @@ namespace tests
             string s = last(run("select fromAreaPicker 12", "select fromCityPicker 12", "tap SearchButton", "tap tableTH1From"));
             Assert.Contains("titleText: 月美車站\nmap: centre \npushpinLayer: (collapsed)\n", s);
         }
+
+        [Fact]
+        public void Restart_brings_back_the_last_query_and_its_trains()
+        {
+            string storage = Directory.CreateTempSubdirectory().FullName;
+            start(storage);
+            run("select fromAreaPicker 12", "select fromCityPicker 15", "select toAreaPicker 14", "select timetableFromPicker 14", "select timetableToPicker 15", "tap SearchButton", "quit");
+            start(storage);
+            string s = last(run());
+            Assert.StartsWith("fromAreaPicker: [12] 台東地區", line(s, "fromAreaPicker"));
+            Assert.StartsWith("fromCityPicker: [15] 池上", line(s, "fromCityPicker"));
+            Assert.StartsWith("toAreaPicker: [14] 宜蘭地區", line(s, "toAreaPicker"));
+            Assert.StartsWith("toCityPicker: [12] 宜蘭", line(s, "toCityPicker"));
+            Assert.Contains("tableTH1: 池上 宜蘭\n", s);
+            Assert.Contains(" 14:00至15:00\n", s);
+            Assert.Contains("trainListBox: \n  #D01B658A 172 #D0EFD40B 自強 14:40 17:30\n", s);
+        }
+
+        [Fact]
+        public void First_run_shows_noQueryText_and_saves_the_three_keys()
+        {
+            string storage = Directory.CreateTempSubdirectory().FullName;
+            start(storage);
+            string s = last(run());
+            Assert.Contains("noQueryText: 尚未查詢，請先設定查詢條件\n", s);
+            Assert.Contains("trainListStackPanel: (collapsed)", s);
+            string saved = File.ReadAllText(Path.Combine(storage, "__ApplicationSettings"));
+            Assert.Contains("\"trainDict\"", saved);
+            Assert.Contains("\"oneTrainDict\"", saved);
+            Assert.Contains("\"queryParameters\"", saved);
+        }
     }
 }
