@@ -324,7 +324,7 @@ namespace TRA
 
         private void noQueryText_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            pivot.SelectedIndex = 1;
+            pivot.SelectedIndex = 0;
         }
 
         private void tableTH1_Tap(object sender, System.Windows.Input.GestureEventArgs e)

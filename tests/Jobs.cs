@@ -253,5 +253,41 @@ namespace tests
             Assert.Contains("\"oneTrainDict\"", saved);
             Assert.Contains("\"queryParameters\"", saved);
         }
+
+        [Fact]
+        public void Buy_asks_first_and_only_OK_opens_the_store()
+        {
+            start();
+            string s = run("tap showMarket", "cancel");
+            Assert.Contains("message: 感謝您使用試用版 完整版可以解除所有功能限制，前往購買完整版？", s);
+            Assert.DoesNotContain("launcher:", s);
+            s = last(run("tap bannerGrid", "ok"));
+            Assert.Contains("launcher: MarketplaceDetailTask this app\n", s);
+            Assert.Contains("versionTextBlock: 版本編號 1.0.2(t)\n", s);
+        }
+
+        [Fact]
+        public void Full_licence_has_30_dates_and_no_ad()
+        {
+            start(full: true);
+            string s = last(run());
+            string dates = line(s, "sdatePicker");
+            Assert.Equal(30, dates.Split(", ").Length);
+            Assert.EndsWith("; header 日期", dates);
+            Assert.Contains("versionTextBlock: 版本編號 1.0.2(p)\n", s);
+            Assert.Contains("showMarket: (collapsed)\n", s);
+            Assert.Contains("bannerGrid: \n", s);
+        }
+
+        [Fact]
+        public void Back_key_and_noQueryText_return_to_the_query_form()
+        {
+            start();
+            Assert.Contains("pivot: item 0\n", last(run("select pivot 1", "tap noQueryText")));
+            string s = last(run("select pivot 2", "back"));
+            Assert.Contains("pivot: item 0\n", s);
+            Assert.DoesNotContain("app closed", s);
+            Assert.EndsWith("app closed\n", run("back"));
+        }
     }
 }
