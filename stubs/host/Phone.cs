@@ -90,7 +90,7 @@ namespace Host
         /// <summary>
         /// Runs the dispatcher until nothing is queued and the app is not loading.
         /// </summary>
-        public static void settle()
+        static void settle()
         {
             DateTime end = DateTime.Now.AddSeconds(10);
             while (DateTime.Now < end && (Dispatcher.ui.runOne(50) || App.loadingPopup.IsOpen))
@@ -101,7 +101,7 @@ namespace Host
         /// <summary>
         /// The current page's named elements, the open popups and the last launcher request.
         /// </summary>
-        public static string screen()
+        static string screen()
         {
             PhoneApplicationPage page = (PhoneApplicationPage)app.RootFrame.Content;
             StringBuilder s = new StringBuilder("== " + page.source + "\n");

@@ -206,10 +206,7 @@ namespace System.Windows.Navigation
         public IDictionary<string, string> QueryString { get; internal set; }
     }
 
-    public class NavigationEventArgs : EventArgs
-    {
-        public Uri Uri { get; internal set; }
-    }
+    public class NavigationEventArgs : EventArgs { }
 
     public class NavigationFailedEventArgs : EventArgs { }
 }

@@ -57,7 +57,7 @@ namespace Microsoft.Phone.Controls
         void show(PhoneApplicationPage page)
         {
             Content = page;
-            NavigationEventArgs e = new NavigationEventArgs { Uri = page.source };
+            NavigationEventArgs e = new NavigationEventArgs();
             Navigated?.Invoke(this, e);
             page.OnNavigatedTo(e);
             Dispatcher.BeginInvoke(page.raiseLoaded);

@@ -130,7 +130,6 @@ namespace System.Windows
         /// {Binding} attributes, kept for display.
         /// </summary>
         internal Dictionary<string, Data.Binding> bindings = new Dictionary<string, Data.Binding>();
-        public string Name { get; set; }
         public object DataContext { get; set; }
         public event RoutedEventHandler Loaded;
 

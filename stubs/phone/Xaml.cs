@@ -42,7 +42,6 @@ namespace System.Windows
                 }
                 if (a.Name.NamespaceName == x)
                 {
-                    ((FrameworkElement)o).Name = a.Value;
                     scope.names[a.Value] = (FrameworkElement)o;
                 }
                 else if (o.GetType().GetEvent(name) is EventInfo ev)
