@@ -462,14 +462,16 @@ namespace TRA
 
         public static void showSplash(bool show)
         {
-            if (!App.mySplashInited)
-            {
-                App.mySplash.Child = new SplashPopup();
-            }
-            // Opening and closing is queued on the UI thread, so this can be called from
-            // background callbacks. The popup changes after the call returns, not during it.
+            // Building the splash (once), opening and closing are queued on the UI thread, so this
+            // can be called from background callbacks. The popup changes after the call returns,
+            // not during it.
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
+                if (!App.mySplashInited)
+                {
+                    App.mySplash.Child = new SplashPopup();
+                    App.mySplashInited = true;
+                }
                 if (show)
                 {
                     App.mySplash.IsOpen = true;
@@ -486,13 +488,14 @@ namespace TRA
         
         public static void showLoading(bool show)
         {
-            if (!App.loadingInited)
-            {
-                App.loadingPopup.Child = new LoadingPopup();
-            }
             // Queued on the UI thread like showSplash, so IsOpen changes after this returns.
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
+                if (!App.loadingInited)
+                {
+                    App.loadingPopup.Child = new LoadingPopup();
+                    App.loadingInited = true;
+                }
                 if (show)
                 {
                     App.loadingPopup.IsOpen = true;

@@ -274,9 +274,10 @@ namespace TRA
             // Settings are reloaded after a failure so the app state goes back to what was last
             // saved, since the query parameters were already overwritten before the request.
             App.loadSettings();
-            // This may be called from the download callback thread, so the popup and the loading
-            // indicator are updated through the root visual's Dispatcher.
-            App.Current.RootVisual.Dispatcher.BeginInvoke(() =>
+            // This may be called from the download callback thread, where the root visual may not
+            // be read, so the popup and the loading indicator are updated through the deployment's
+            // Dispatcher.
+            Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
                 toast.showPopUp("目前無法取得車次資訊");
                 App.showLoading(false);

@@ -176,8 +176,12 @@ namespace tests
         public void Detail_button_lists_the_stops_then_takes_them_from_the_cache()
         {
             start();
-            string s = last(run("select timetableFromPicker 7", "select timetableToPicker 10", "tap SearchButton", "select trainListBox 0", "tap DetailButton"));
+            run("select timetableFromPicker 7", "select timetableToPicker 10", "tap SearchButton");
+            object loading = App.loadingPopup.Child;
+            string s = last(run("select trainListBox 0", "tap DetailButton"));
             Assert.StartsWith("== /oneTrainDetailPage.xaml?trid=105", s);
+            // The loading popup is built once, on the UI thread.
+            Assert.Same(loading, App.loadingPopup.Child);
             Assert.Contains("tableTH2: 車次105 時刻表詳細\n", s);
             Assert.Contains("timeTableListBox: \n  #D01B658A 松山 -\n  #D02691C7 臺北 08:00\n", s);
             Assert.Contains("  #D01B658A 高雄 12:25\n", s);
@@ -207,7 +211,10 @@ namespace tests
             string taipei = "titleText: 臺北車站\nmap: centre 25.0479239, 121.517081\npushpinLayer: Pushpin\npushpin: at 25.0479239, 121.517081\n";
             start();
             Assert.Contains(taipei, last(run("select timetableFromPicker 7", "select timetableToPicker 10", "tap SearchButton", "tap tableTH1From")));
+            object splash = App.mySplash.Child;
             Assert.StartsWith("== /MainPage.xaml", last(run("back")));
+            // MainPage loads again and closes the splash, which is built once.
+            Assert.Same(splash, App.mySplash.Child);
             string s = last(run("select trainListBox 0", "tap tableTH1To"));
             Assert.Contains("titleText: 高雄車站\nmap: centre 22.6396198, 120.3021106\npushpinLayer: Pushpin\n", s);
             Assert.StartsWith("== /oneTrainPage.xaml", last(run("back")));
