@@ -369,7 +369,7 @@ namespace TRA
                 // date plus the weekday. For Monday 5 March 2012 the entry is "101/03/05" →
                 // "2012/03/05(一)". Convert.ToInt32(DayOfWeek) gives Sunday 0 through Saturday 6,
                 // which is the index into weekDays.
-                App.sdateList[(az1.Year - 1911).ToString() + az1.ToString("/MM/dd")] = az1.ToString("yyyy/MM/dd") + weekDays[Convert.ToInt32(az1.DayOfWeek)];
+                App.sdateList[(az1.Year - 1911).ToString() + az1.ToString("/MM/dd", CultureInfo.InvariantCulture)] = az1.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture) + weekDays[Convert.ToInt32(az1.DayOfWeek)];
             }
 
             App.timetableList.Clear();

@@ -218,14 +218,17 @@ namespace TRA
                     }
                     try
                     {
-                        XElement xml = XElement.Load(wbe.Result);
+                        XElement xml;
+                        using (System.IO.Stream stream = wbe.Result)
+                        {
+                            xml = XElement.Load(stream);
+                        }
+                        // The old results are cleared for any reply; one without a dcount
+                        // attribute lists no trains, and that is saved and redrawn below.
+                        App.trainDict.Clear();
+                        App.oneTrainDict.Clear();
                         if (xml.Attribute("dcount") != null)
                         {
-                            // The old results are cleared only when the reply carries a dcount
-                            // attribute; a reply without it leaves the previous trains in place,
-                            // but they are still saved and redrawn below.
-                            App.trainDict.Clear();
-                            App.oneTrainDict.Clear();
                             var elements = from el in xml.Elements("train") select el;
                             bool isDark = false;
                             foreach (XElement el in elements)

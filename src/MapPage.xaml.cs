@@ -33,7 +33,11 @@ namespace TRA
             // network access.
             var resourceInfo = Application.GetResourceStream(new Uri(res, UriKind.Relative));
 
-            XElement stElm = XElement.Load(resourceInfo.Stream);
+            XElement stElm;
+            using (System.IO.Stream stream = resourceInfo.Stream)
+            {
+                stElm = XElement.Load(stream);
+            }
             var select = from el in stElm.Elements("station")
                             where el.Attribute("name").Value == station
                             select el;
@@ -42,8 +46,8 @@ namespace TRA
                 
                 if (st.Attribute("name").Value == station)
                 {
-                    double lat = Convert.ToDouble(st.Attribute("lat").Value);
-                    double lon = Convert.ToDouble(st.Attribute("lon").Value);
+                    double lat = Convert.ToDouble(st.Attribute("lat").Value, System.Globalization.CultureInfo.InvariantCulture);
+                    double lon = Convert.ToDouble(st.Attribute("lon").Value, System.Globalization.CultureInfo.InvariantCulture);
                     GeoCoordinate coord = new GeoCoordinate(lat, lon);
                     pushpin.SetValue(MapLayer.PositionProperty, coord);
                     pushpinLayer.Visibility = System.Windows.Visibility.Visible;

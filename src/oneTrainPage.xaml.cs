@@ -124,7 +124,11 @@ namespace TRA
                         
                         // A missing "name" or "atime" attribute throws a null reference, which the
                         // catch below reports as a network error.
-                        XElement stElm = XElement.Load(wbe.Result);
+                        XElement stElm;
+                        using (System.IO.Stream stream = wbe.Result)
+                        {
+                            stElm = XElement.Load(stream);
+                        }
                         var selectTimetable = from el in stElm.Elements("train")
                                          select el;
 
