@@ -180,7 +180,7 @@ namespace tests
             object loading = App.loadingPopup.Child;
             string s = last(run("select trainListBox 0", "tap DetailButton"));
             Assert.StartsWith("== /oneTrainDetailPage.xaml?trid=105", s);
-            // The loading popup is built once, on the UI thread.
+            // The loading popup is built once.
             Assert.Same(loading, App.loadingPopup.Child);
             Assert.Contains("tableTH2: 車次105 時刻表詳細\n", s);
             Assert.Contains("timeTableListBox: \n  #D01B658A 松山 -\n  #D02691C7 臺北 08:00\n", s);
