@@ -364,12 +364,12 @@ namespace TRA
             {
                 // Day 0 is today, so the list runs from today to today plus 29 days (trial: plus
                 // 4).
-                DateTime az1 = DateTime.Now.AddDays(i);
+                DateTime day = DateTime.Now.AddDays(i);
                 // The key is the year minus 1911 plus "/MM/dd", and the value is the Gregorian
                 // date plus the weekday. For Monday 5 March 2012 the entry is "101/03/05" →
                 // "2012/03/05(一)". Convert.ToInt32(DayOfWeek) gives Sunday 0 through Saturday 6,
                 // which is the index into weekDays.
-                App.sdateList[(az1.Year - 1911).ToString() + az1.ToString("/MM/dd", CultureInfo.InvariantCulture)] = az1.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture) + weekDays[Convert.ToInt32(az1.DayOfWeek)];
+                App.sdateList[(day.Year - 1911).ToString() + day.ToString("/MM/dd", CultureInfo.InvariantCulture)] = day.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture) + weekDays[Convert.ToInt32(day.DayOfWeek)];
             }
 
             App.timetableList.Clear();
