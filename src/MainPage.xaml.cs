@@ -341,9 +341,9 @@ namespace TRA
 
         private void netBookingGrid_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            WebBrowserTask broswer = new WebBrowserTask();
-            broswer.Uri = new Uri("http://railway.hinet.net/");
-            broswer.Show();
+            WebBrowserTask browser = new WebBrowserTask();
+            browser.Uri = new Uri("http://railway.hinet.net/");
+            browser.Show();
         }
 
         private void phoneBookingGrid_Tap(object sender, System.Windows.Input.GestureEventArgs e)
