@@ -203,8 +203,8 @@ namespace TRA
                                 "STime=" + App.queryParameters["timetableFrom"].Key + "|" + App.queryParameters["timetableTo"].Key + "&" +
                                 "format=qml";
 
-            BackgroundWorker couchQueryWorker = new BackgroundWorker();
-            couchQueryWorker.DoWork += delegate(object s, DoWorkEventArgs e)
+            BackgroundWorker queryWorker = new BackgroundWorker();
+            queryWorker.DoWork += delegate(object s, DoWorkEventArgs e)
             {
                 WebClient wc = new WebClient();
 
@@ -269,7 +269,7 @@ namespace TRA
                 // through the Dispatcher.
                 wc.OpenReadAsync(new Uri(queryUri, UriKind.Absolute));
             };
-            couchQueryWorker.RunWorkerAsync();
+            queryWorker.RunWorkerAsync();
         }
 
         private void networkError(string err)
