@@ -133,16 +133,16 @@ namespace TRA
                                          select el;
 
                         OneTrain oneTrain = new OneTrain();
-                        bool c = false;
+                        bool isDark = false;
                         foreach (var st in selectTimetable)
                         {
                             
                             oneTrain.timetables.Add(
                                 new TimeTable() { name = st.Attribute("name").Value
                                     , atime = st.Attribute("atime").Value
-                                    , background = !c ? "#D01B658A" : "#D02691C7"
+                                    , background = !isDark ? "#D01B658A" : "#D02691C7"
                                 });
-                            c = !c;
+                            isDark = !isDark;
                         }
                         
 
